@@ -15,7 +15,9 @@ namespace ValsaLin;
 
 internal sealed class GladiaClient
 {
-    private const string Api = "https://api.gladia.io/v2/";
+    // GLADIA_API_URL points the client (and the live transcription) at another server, such as
+    // the stand-in in stubs/Services.
+    internal static readonly string Api = Environment.GetEnvironmentVariable("GLADIA_API_URL")?.Trim() is { Length: > 0 } url ? url : "https://api.gladia.io/v2/";
     private static readonly HttpClient SharedClient = new(new HttpClientHandler
     {
         AllowAutoRedirect = false,

@@ -418,7 +418,7 @@ namespace ValsaLin
                 // The column is 620 dp wide at most, and at least 300 px. For example, at 96 dpi
                 // with a 1000 px host: min(620, 944) = 620, placed at x = 190 with a top margin of
                 // 28 px.
-                float scale = host.DeviceDpi / 96f; int width = (int)Math.Min(620 * scale, Math.Max(300, host.ClientSize.Width - 56 * scale));
+                float scale = Dpi(host) / 96f; int width = (int)Math.Min(620 * scale, Math.Max(300, host.ClientSize.Width - 56 * scale));
                 int pad = (int)(28 * scale);
                 col.Bounds = new Rectangle((host.ClientSize.Width - width) / 2, pad, width, Math.Max(100, host.ClientSize.Height - pad));
             }
@@ -992,7 +992,7 @@ namespace ValsaLin
                 {
                     // This is the same centring rule as the detail page, with a 280 px floor and
                     // no top margin.
-                    float scale = body.DeviceDpi / 96f; int width = (int)Math.Min(620 * scale, Math.Max(280, body.ClientSize.Width - 56 * scale));
+                    float scale = Dpi(body) / 96f; int width = (int)Math.Min(620 * scale, Math.Max(280, body.ClientSize.Width - 56 * scale));
                     col.Bounds = new Rectangle((body.ClientSize.Width - width) / 2, 0, width, body.ClientSize.Height);
                 }
                 body.Resize += (_, _) => sizeBody(); meeting.Shown += (_, _) => sizeBody();
@@ -1379,7 +1379,7 @@ namespace ValsaLin
         {
             Action place = () =>
             {
-                float scale = scroll.DeviceDpi / 96f;
+                float scale = Dpi(scroll) / 96f;
                 int viewport = scroll.ClientSize.Width - SystemInformation.VerticalScrollBarWidth;
                 // The margins grow so the column stays centred, but never go below 48 dp. For
                 // example, at 96 dpi with a 1017 px client area: viewport 1000, (1000 − 660) / 2 =
@@ -1392,6 +1392,13 @@ namespace ValsaLin
             };
             scroll.Resize += (_, _) => place();
             scroll.VisibleChanged += (_, _) => place();
+        }
+
+        /// <summary>The control's dots per inch, from its Graphics: Mono's WinForms has no Control.DeviceDpi.</summary>
+        static float Dpi(Control control)
+        {
+            using var graphics = control.CreateGraphics();
+            return graphics.DpiX;
         }
 
         /// <summary>A transparent scrolling page that repaints while it scrolls.</summary>
@@ -1407,7 +1414,7 @@ namespace ValsaLin
 
         static int PageWidth(Panel scroll, FlowLayoutPanel content)
         {
-            float scale = scroll.DeviceDpi / 96f;
+            float scale = Dpi(scroll) / 96f;
             int viewport = scroll.ClientSize.Width - SystemInformation.VerticalScrollBarWidth;
             // The width is capped at 800 dp and kept at least 300 px. For example, at 144 dpi with
             // a 1383 px viewport: min(1200, 1383 − 144) = 1200, side = max(72, 91) = 91.
