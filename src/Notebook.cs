@@ -294,7 +294,7 @@ namespace ValsaLin
                 int width = PageWidth(scroll, content);
                 hero.Width = width;
                 recentHeader.MinimumSize = new Size(width, 0);
-                recentHost.Width = width;
+                recentHost.MinimumSize = new Size(width, 0);
             };
             scroll.Resize += (_, _) => sizeRecent();
             scroll.VisibleChanged += (_, _) => sizeRecent();
@@ -346,7 +346,7 @@ namespace ValsaLin
             {
                 int width = PageWidth(scroll, content);
                 header.MinimumSize = new Size(width, 0);
-                allHost.Width = width;
+                allHost.MinimumSize = new Size(width, 0);
             };
             scroll.Resize += (_, _) => sizeAll();
             scroll.VisibleChanged += (_, _) => sizeAll();
@@ -418,7 +418,7 @@ namespace ValsaLin
                 // The column is 620 dp wide at most, and at least 300 px. For example, at 96 dpi
                 // with a 1000 px host: min(620, 944) = 620, placed at x = 190 with a top margin of
                 // 28 px.
-                float scale = Dpi(host) / 96f; int width = (int)Math.Min(620 * scale, Math.Max(300, host.ClientSize.Width - 56 * scale));
+                float scale = Dpi() / 96f; int width = (int)Math.Min(620 * scale, Math.Max(300, host.ClientSize.Width - 56 * scale));
                 int pad = (int)(28 * scale);
                 col.Bounds = new Rectangle((host.ClientSize.Width - width) / 2, pad, width, Math.Max(100, host.ClientSize.Height - pad));
             }
@@ -992,7 +992,7 @@ namespace ValsaLin
                 {
                     // This is the same centring rule as the detail page, with a 280 px floor and
                     // no top margin.
-                    float scale = Dpi(body) / 96f; int width = (int)Math.Min(620 * scale, Math.Max(280, body.ClientSize.Width - 56 * scale));
+                    float scale = Dpi() / 96f; int width = (int)Math.Min(620 * scale, Math.Max(280, body.ClientSize.Width - 56 * scale));
                     col.Bounds = new Rectangle((body.ClientSize.Width - width) / 2, 0, width, body.ClientSize.Height);
                 }
                 body.Resize += (_, _) => sizeBody(); meeting.Shown += (_, _) => sizeBody();
@@ -1379,7 +1379,7 @@ namespace ValsaLin
         {
             Action place = () =>
             {
-                float scale = Dpi(scroll) / 96f;
+                float scale = Dpi() / 96f;
                 int viewport = scroll.ClientSize.Width - SystemInformation.VerticalScrollBarWidth;
                 // The margins grow so the column stays centred, but never go below 48 dp. For
                 // example, at 96 dpi with a 1017 px client area: viewport 1000, (1000 − 660) / 2 =
@@ -1394,10 +1394,11 @@ namespace ValsaLin
             scroll.VisibleChanged += (_, _) => place();
         }
 
-        /// <summary>The control's dots per inch, from its Graphics: Mono's WinForms has no Control.DeviceDpi.</summary>
-        static float Dpi(Control control)
+        /// <summary>The screen's dots per inch. Mono's WinForms has no Control.DeviceDpi, and a control's own
+        /// Graphics, made while the control is being shown, leaves its window unmapped there.</summary>
+        static float Dpi()
         {
-            using var graphics = control.CreateGraphics();
+            using var graphics = Graphics.FromHwnd(IntPtr.Zero);
             return graphics.DpiX;
         }
 
@@ -1414,7 +1415,7 @@ namespace ValsaLin
 
         static int PageWidth(Panel scroll, FlowLayoutPanel content)
         {
-            float scale = Dpi(scroll) / 96f;
+            float scale = Dpi() / 96f;
             int viewport = scroll.ClientSize.Width - SystemInformation.VerticalScrollBarWidth;
             // The width is capped at 800 dp and kept at least 300 px. For example, at 144 dpi with
             // a 1383 px viewport: min(1200, 1383 − 144) = 1200, side = max(72, 91) = 91.
@@ -1630,7 +1631,7 @@ namespace ValsaLin
             content.Resize += (_, _) =>
             {
                 int width = Math.Max(300, Math.Min(760, content.ClientSize.Width - content.Padding.Horizontal));
-                proposalsHost.Width = width; reviewHost.Width = Math.Min(width, 620);
+                proposalsHost.MinimumSize = new Size(width, 0); reviewHost.MinimumSize = new Size(Math.Min(width, 620), 0);
             };
             return scroll;
         }
