@@ -1620,6 +1620,8 @@ namespace ValsaLin
             content.Controls.Add(actions);
             questionBlock.Controls.Add(questionLabel); answerField.Width = 600; answerField.Margin = new Padding(0, 0, 0, 10);
             questionBlock.Controls.Add(answerField);
+            // Typing the answer is what enables sending it; nothing else refreshes the page meanwhile.
+            answerField.TextChanged += (_, _) => addAnswer.Enabled = !agentBusy && answerField.Text.Trim().Length > 0;
             addAnswer.Click += async (_, _) => await PrepareAsync(questionLabel.Text);
             questionBlock.Controls.Add(addAnswer);
             content.Controls.Add(questionBlock);
