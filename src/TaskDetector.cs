@@ -110,6 +110,12 @@ namespace ValsaLin
             timer?.Dispose();
             await pass.ConfigureAwait(false);
             await Tick().ConfigureAwait(false);
+            // The pass may have ended on the context's own thread with its events still queued there:
+            // a marker posted behind them makes this task end only once they have run, so the
+            // caller saves the last proposals too.
+            var delivered = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            context.Post(_ => delivered.SetResult(true), null);
+            await delivered.Task.ConfigureAwait(false);
         }
     }
 }

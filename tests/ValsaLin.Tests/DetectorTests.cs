@@ -110,5 +110,25 @@ namespace ValsaLin.Tests
             Assert.Equal(2, calls.Count);
             Assert.Equal("Ajouter une étiquette", Assert.Single(added).Review.Title);
         }
+
+        /// <summary>Keeps posted callbacks until Run, as a window's message queue does.</summary>
+        sealed class QueuedContext : System.Threading.SynchronizationContext
+        {
+            public readonly Queue<Action> Queue = new Queue<Action>();
+            public override void Post(System.Threading.SendOrPostCallback callback, object state) => Queue.Enqueue(() => callback(state));
+        }
+
+        [Fact]
+        public async Task FinishingEndsOnlyAfterTheLastProposalsReachedTheirHandlers()
+        {
+            var context = new QueuedContext();
+            var detector = new TaskDetector(() => "[00:01] Moi · envoie le compte rendu", (_, _) => Returns(Detected("t1", "Envoyer le compte rendu"))(), context);
+            detector.NewProposal += added.Add;
+            var finishing = detector.FinishAsync();
+            Assert.False(finishing.IsCompleted);
+            while (context.Queue.Count > 0) context.Queue.Dequeue()();
+            await finishing;
+            Assert.Single(added);
+        }
     }
 }
