@@ -10,6 +10,8 @@ using ValsaLin.Services;
 var builder = WebApplication.CreateBuilder(args);
 if (builder.Configuration["urls"] == null) builder.WebHost.UseUrls("http://localhost:3000");
 builder.Logging.SetMinimumLevel(LogLevel.Warning);
+// Stopping it drops the open sockets at once, as a crashed server would.
+builder.Services.Configure<HostOptions>(options => options.ShutdownTimeout = TimeSpan.FromSeconds(1));
 var app = builder.Build();
 app.UseWebSockets();
 Gladia.Map(app, app.Configuration["GladiaKey"] ?? "gladia-test");
