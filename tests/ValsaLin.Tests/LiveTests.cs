@@ -9,6 +9,7 @@ using Xunit;
 
 namespace ValsaLin.Tests
 {
+    [Collection("Stand-ins")]
     public class LiveTests
     {
         static byte[] Json(string text) => Encoding.UTF8.GetBytes(text);
@@ -29,7 +30,6 @@ namespace ValsaLin.Tests
         [Fact]
         public async Task EachTrackIsTranscribedWhileItIsRecorded()
         {
-            _ = Setup.Site;
             var live = new LiveTranscription(Setup.GladiaKey);
             Stream(live, "Audio de l’appel", "goforward");
             Stream(live, "Micro", "something");
@@ -57,7 +57,6 @@ namespace ValsaLin.Tests
         [Fact]
         public async Task ARefusedKeyStopsTheLiveTextButNotTheCall()
         {
-            _ = Setup.Site;
             var live = new LiveTranscription("mauvaise-cle");
             var problem = new TaskCompletionSource<string>();
             live.Problem += message => problem.TrySetResult(message);

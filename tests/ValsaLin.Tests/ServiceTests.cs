@@ -8,6 +8,7 @@ using Xunit;
 namespace ValsaLin.Tests
 {
     /// <summary>The program's clients against the stand-in servers, started with Trello off.</summary>
+    [Collection("Stand-ins")]
     public class ServiceTests
     {
         static AgentClient Agent(string code = Setup.AgentCode) => new AgentClient(AgentClient.ServerUri(Setup.Site.AbsoluteUri), code);
@@ -15,7 +16,6 @@ namespace ValsaLin.Tests
         [Fact]
         public async Task TranscribeMergesTheTracksInTimeOrder()
         {
-            _ = Setup.Site;
             var tracks = new List<AudioTrack>
             {
                 new AudioTrack(Setup.Speech("something"), Speaker.UserLabel),

@@ -26,7 +26,6 @@ namespace ValsaLin.Tests
         public const string Testdata = "/usr/share/pocketsphinx/test/data/";
         public static readonly string Data = Path.Combine(Path.GetTempPath(), "valsalin-tests-" + Guid.NewGuid().ToString("N"));
         public static readonly int Port = FreePort();
-        static readonly Lazy<Process> Server = new Lazy<Process>(StartServer);
 
         /// <summary>Before any test: a data folder of their own, and Gladia's address on the stand-in.</summary>
         [System.Runtime.CompilerServices.ModuleInitializer]
@@ -38,7 +37,7 @@ namespace ValsaLin.Tests
         }
 
         public static string Recordings => Path.Combine(Data, "ValsaLin", "Recordings");
-        public static Uri Site { get { _ = Server.Value; return new Uri($"http://127.0.0.1:{Port}/"); } }
+        public static Uri Site => new Uri($"http://127.0.0.1:{Port}/");
 
         static int FreePort()
         {
@@ -47,23 +46,6 @@ namespace ValsaLin.Tests
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             return port;
-        }
-
-        /// <summary>The stand-in for Gladia and the agent server, with Trello off and tasks going to a repository.</summary>
-        static Process StartServer()
-        {
-            var root = AppDomain.CurrentDomain.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(root, "stubs"))) root = Path.GetDirectoryName(root.TrimEnd('/'));
-            var dll = Directory.GetFiles(Path.Combine(root, "stubs", "Services", "bin"), "Services.dll", SearchOption.AllDirectories).First();
-            var server = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls=http://127.0.0.1:{Port} --GladiaKey={GladiaKey} --AgentCode={AgentCode} --Trello=false --Destination=https://github.com/equipe/app")
-                { UseShellExecute = false });
-            AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { server.Kill(); } catch (InvalidOperationException) { } };
-            for (int i = 0; i < 100; i++)
-            {
-                try { using (new TcpClient("127.0.0.1", Port)) return server; }
-                catch (SocketException) { Thread.Sleep(200); }
-            }
-            throw new InvalidOperationException("The stand-in server did not start.");
         }
 
         /// <summary>A 16 kHz 16-bit mono WAV file of 16-bit samples.</summary>
@@ -91,6 +73,35 @@ namespace ValsaLin.Tests
         public static T Field<T>(object target, string name) =>
             (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
     }
+
+    /// <summary>The stand-in for Gladia and the agent server, with Trello off and tasks going to a repository,
+    /// for the tests of one collection; stopped when they are done.</summary>
+    public sealed class StandIns : IDisposable
+    {
+        readonly Process server;
+
+        public StandIns()
+        {
+            var root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(root, "stubs"))) root = Path.GetDirectoryName(root.TrimEnd('/'));
+            var dll = Directory.GetFiles(Path.Combine(root, "stubs", "Services", "bin"), "Services.dll", SearchOption.AllDirectories).First();
+            server = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls={Setup.Site.AbsoluteUri.TrimEnd('/')} --GladiaKey={Setup.GladiaKey} --AgentCode={Setup.AgentCode} --Trello=false --Destination=https://github.com/equipe/app")
+                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+            server.BeginOutputReadLine();
+            server.BeginErrorReadLine();
+            for (int i = 0; i < 100; i++)
+            {
+                try { using (new TcpClient("127.0.0.1", Setup.Port)) return; }
+                catch (SocketException) { Thread.Sleep(200); }
+            }
+            throw new InvalidOperationException("The stand-in server did not start.");
+        }
+
+        public void Dispose() => server.Kill();
+    }
+
+    [CollectionDefinition("Stand-ins")]
+    public sealed class StandInsCollection : ICollectionFixture<StandIns> { }
 
     /// <summary>Runs every posted callback at once, on the poster's thread.</summary>
     internal sealed class InlineContext : SynchronizationContext
