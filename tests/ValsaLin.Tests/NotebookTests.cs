@@ -62,6 +62,17 @@ namespace ValsaLin.Tests
         }
 
         [Fact]
+        public void TheTranscriptIsCopied()
+        {
+            var imported = MeetingStore.AddImported(Setup.Wave("Copie.wav", new short[1600]));
+            File.WriteAllText(imported.TranscriptPath, "[00:00] Voix 1 · bonjour");
+            using var notebook = Open();
+            Setup.Call(notebook, "OpenMeeting", MeetingStore.FromFolder(imported.Folder), false);
+            Setup.Field<Capsule>(notebook, "copy").PerformClick();
+            Assert.Equal("[00:00] Voix 1 · bonjour", Clipboard.GetText());
+        }
+
+        [Fact]
         public void ATrayNoticeBringsItsPage()
         {
             using var notebook = Open();
