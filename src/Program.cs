@@ -8,8 +8,6 @@ namespace ValsaLin
         [STAThread]
         static void Main()
         {
-            Application.EnableVisualStyles();
-            Application.SetCompatibleTextRenderingDefault(false);
             Application.Run(new Notebook());
         }
     }
