@@ -1853,10 +1853,11 @@ namespace ValsaLin
         }
 
         /// <summary>
-        /// With no current meeting, for example during a recording, proposals stay in memory only;
+        /// With no current meeting, or during a recording (busy without a transcription), proposals
+        /// stay in memory only: current is still the meeting that was open before the call, and
         /// RecordAsync saves them into the new folder at the end.
         /// </summary>
-        void PersistProposals() { if (current != null) MeetingStore.SaveProposals(current.Folder, proposals); }
+        void PersistProposals() { if (current != null && (!busy || transcriptionCancellation != null)) MeetingStore.SaveProposals(current.Folder, proposals); }
 
         Control IntegrationsPage()
         {

@@ -1,6 +1,8 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -70,6 +72,32 @@ namespace ValsaLin.Tests
             Setup.Call(notebook, "OpenMeeting", MeetingStore.FromFolder(imported.Folder), false);
             Setup.Field<Capsule>(notebook, "copy").PerformClick();
             Assert.Equal("[00:00] Voix 1 · bonjour", Clipboard.GetText());
+        }
+
+        [Fact]
+        public void IgnoringAProposalWhileRecordingLeavesTheOpenMeetingsProposals()
+        {
+            var imported = MeetingStore.AddImported(Setup.Wave("Revue.wav", new short[1600]));
+            var launched = new DetectedTask { Id = "t1", Title = "Envoyer le devis", ExecutorRaw = "devin" };
+            MeetingStore.SaveProposals(imported.Folder, new List<TaskProposal> { new TaskProposal { Review = launched, State = ProposalState.Launched, SessionUrl = "https://app.devin.ai/sessions/1" } });
+            var file = Path.Combine(imported.Folder, "propositions.json");
+            var saved = File.ReadAllText(file);
+            Environment.SetEnvironmentVariable("VALSALIN_LOOPBACK_WAV", Setup.Wave("appel-source.wav", new short[16000]));
+            using var notebook = Open();
+            Setup.Call(notebook, "OpenMeeting", imported, false);
+            var recording = (Task)Setup.Call(notebook, "RecordAsync");
+            // The recording's own proposals replace the meeting's once its devices are open.
+            while (Setup.Field<List<TaskProposal>>(notebook, "proposals").Count > 0) Application.DoEvents();
+            Setup.Field<List<TaskProposal>>(notebook, "proposals").Add(new TaskProposal { Review = new DetectedTask { Id = "t2", Title = "Relancer le client", ExecutorRaw = "devin" } });
+            Setup.Call(notebook, "ShowPage", "Agent");
+            Setup.Call(All(notebook).OfType<Capsule>().First(c => c.Text == "Ignorer"), "OnClick", EventArgs.Empty);
+            Assert.Equal(saved, File.ReadAllText(file));
+
+            Setup.Field<AudioCapture>(notebook, "capture").Stop();
+            while (!recording.IsCompleted) Application.DoEvents();
+            var recorded = Setup.Field<MeetingRecord>(notebook, "current");
+            Assert.NotEqual(imported.Folder, recorded.Folder);
+            Assert.Equal(ProposalState.Ignored, Assert.Single(MeetingStore.LoadProposals(recorded.Folder)).State);
         }
 
         [Fact]
