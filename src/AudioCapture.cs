@@ -60,8 +60,11 @@ namespace ValsaLin {
         using (MMDeviceEnumerator devices = new MMDeviceEnumerator())
         using (MMDevice speakers = devices.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia)) {
           Directory.CreateDirectory(Folder);
-          loopback = new TrackWriter(speakers, new AudioTrack(Path.Combine(Folder, "appel.wav"), "Audio de l’appel"), true); loopback.Tap = LiveTap;
-          microphone = OpenMicrophone(devices, result); if (microphone != null) microphone.Tap = LiveTap;
+          // LiveTap is read at each packet, not copied here: the caller sets it after the
+          // constructor has already started this thread.
+          Action<string, byte[], int, double> tap = (track, bytes, count, start) => LiveTap?.Invoke(track, bytes, count, start);
+          loopback = new TrackWriter(speakers, new AudioTrack(Path.Combine(Folder, "appel.wav"), "Audio de l’appel"), true); loopback.Tap = tap;
+          microphone = OpenMicrophone(devices, result); if (microphone != null) microphone.Tap = tap;
           // Both clients run from one epoch and are driven off it, so a stalled buffer stays a
           // gap: there is no surviving buffer between a packet and its timestamp to shift back.
           double origin = Clock100ns();

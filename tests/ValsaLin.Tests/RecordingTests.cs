@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -21,10 +22,12 @@ namespace ValsaLin.Tests
             return samples;
         }
 
-        static CaptureResult Record(int milliseconds)
+        static CaptureResult Record(int milliseconds, Action<string, byte[], int, double> tap = null)
         {
             var capture = new AudioCapture();
             capture.Started.Wait(TimeSpan.FromSeconds(5));
+            // Set once the devices are open, the latest a caller can: the packets from then on still reach it.
+            capture.LiveTap = tap;
             Thread.Sleep(milliseconds);
             capture.Stop();
             Assert.True(capture.Finished.Wait(TimeSpan.FromSeconds(10)));
@@ -38,7 +41,12 @@ namespace ValsaLin.Tests
             var voice = Tone(4000, 100);
             Environment.SetEnvironmentVariable("VALSALIN_LOOPBACK_WAV", Setup.Wave("appel-source.wav", call));
             Environment.SetEnvironmentVariable("VALSALIN_MICROPHONE_WAV", Setup.Wave("micro-source.wav", voice));
-            var result = Record(900);
+            var heard = new Dictionary<string, (double Start, List<byte> Bytes)>();
+            var result = Record(900, (track, bytes, count, start) =>
+            {
+                if (!heard.ContainsKey(track)) heard[track] = (start, new List<byte>());
+                heard[track].Bytes.AddRange(bytes.Take(count));
+            });
 
             Assert.Empty(result.Warnings);
             Assert.Equal(new[] { "micro.wav", "appel.wav" }, result.Tracks.Select(t => Path.GetFileName(t.Path)));
@@ -49,6 +57,12 @@ namespace ValsaLin.Tests
             // After the file ends the endpoint keeps the time running in silence.
             Assert.True(appel.Length >= 14000);
             Assert.All(appel.Skip(call.Length), sample => Assert.Equal(0, sample));
+            // The live tap gets what each file holds from the packet it first saw.
+            foreach (var (track, samples) in new[] { ("Micro", micro), ("Audio de l’appel", appel) })
+            {
+                var bytes = heard[track].Bytes.ToArray();
+                Assert.Equal(samples.Skip((int)Math.Round(heard[track].Start * 16000)), Enumerable.Range(0, bytes.Length / 2).Select(i => BitConverter.ToInt16(bytes, i * 2)));
+            }
         }
 
         [Fact]
