@@ -75,6 +75,15 @@ namespace ValsaLin.Tests
         }
 
         [Fact]
+        public void TypingTheAnswerToTheAgentsQuestionEnablesSendingIt()
+        {
+            using var notebook = Open();
+            Setup.Call(notebook, "ShowPage", "Agent");
+            Setup.Field<TextBox>(notebook, "answerField").Text = "https://github.com/equipe/app";
+            Assert.True(Setup.Field<Capsule>(notebook, "addAnswer").Enabled);
+        }
+
+        [Fact]
         public void IgnoringAProposalWhileRecordingLeavesTheOpenMeetingsProposals()
         {
             var imported = MeetingStore.AddImported(Setup.Wave("Revue.wav", new short[1600]));
