@@ -1106,6 +1106,9 @@ namespace ValsaLin
             }
             catch (Exception exc)
             {
+                // A failure after StartLive still ends the live stream and the detector, so neither
+                // keeps running into the next recording.
+                await FinishLiveAsync();
                 SetStatus(exc.Message);
             }
             finally
