@@ -95,7 +95,7 @@ namespace ValsaLin {
   }
 
   internal sealed class AgentFailure : Exception {
-    public AgentFailure(string message, int? status = default(int?), string code = null) : base(message) { Status = status; Code = code; }
+    public AgentFailure(string message, int? status = null, string code = null) : base(message) { Status = status; Code = code; }
     public int? Status { get; }
     public string Code { get; }
   }
@@ -111,9 +111,7 @@ namespace ValsaLin {
     /// surfaces as a failed status.
     /// </summary>
     static AgentClient() {
-      HttpClient client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
-      client.Timeout = TimeSpan.FromSeconds(35);
-      Shared = client;
+      Shared = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromSeconds(35) };
     }
 
     /// <summary>
