@@ -644,9 +644,9 @@ namespace ValsaLin
             // below, so the same control is never duplicated.
             if (name == "Agent" && current != null) { ShowPage("Détail"); SelectDetailTab(true); return; }
             // Move the shared agent panel back into the page host when it is shown on its own.
-            if (name == "Agent" && pageByName.TryGetValue("Agent", out var agentPageRedirect) && agentPageRedirect.Parent != pages)
+            if (name == "Agent" && pageByName.TryGetValue("Agent", out var agentPage) && agentPage.Parent != pages)
             {
-                agentPageRedirect.Parent = pages; agentPageRedirect.Dock = DockStyle.Fill; EmbedAgentPage(false);
+                agentPage.Parent = pages; agentPage.Dock = DockStyle.Fill; EmbedAgentPage(false);
             }
             if (name is "Accueil" or "Réunions")
             {
@@ -1476,7 +1476,7 @@ namespace ValsaLin
         AgentClient Client => agentAccess != null && agentCode.Length > 0 && AgentClient.ServerUri(agentSite.AbsoluteUri) is { } server
             ? new AgentClient(server, agentCode) : null;
 
-        /// <summary>Live speech stream: only while an enregistrement is running and a Gladia key is saved.
+        /// <summary>Live speech stream: only while a recording is running and a Gladia key is saved.
         /// Any failure merely disables the live indicator; the WAV capture continues.</summary>
         LiveTranscription StartLive(AudioCapture recording)
         {
@@ -1570,7 +1570,7 @@ namespace ValsaLin
             {
                 proposals.Add(proposal);
                 SetStatus("Tâche proposée : " + proposal.Review.Title);
-                Notify("À valider : " + proposal.Review.Title, AgentExecutors.Name(proposal.Review.Executor) + " · " + proposal.Review.Destination, "Agent");
+                Notify("À valider : " + proposal.Review.Title, proposal.Review.Executor.Name() + " · " + proposal.Review.Destination, "Agent");
                 // Handlers run on the captured UI context, so they can touch controls directly.
                 // The Agent page is rebuilt only while it is visible.
                 if (pageByName["Agent"].Visible) RefreshAgentPage();
@@ -1739,7 +1739,7 @@ namespace ValsaLin
             body.Controls.Add(header);
             if (proposal == null) body.Controls.Add(new Label { Text = review.Title, Font = Night.Sans(11, true), ForeColor = Night.Ink, AutoSize = true, MaximumSize = new Size(560, 0), Margin = new Padding(0, 0, 0, 6) });
             body.Controls.Add(new Label { Text = review.Task, ForeColor = Night.Ink, AutoSize = true, MaximumSize = new Size(560, 0), Margin = new Padding(0, 0, 0, 6) });
-            body.Controls.Add(new Label { Text = AgentExecutors.Name(review.Executor) + " · " + review.Destination, ForeColor = Night.Ink2, AutoSize = true, MaximumSize = new Size(560, 0), Margin = new Padding(0, 0, 0, 6) });
+            body.Controls.Add(new Label { Text = review.Executor.Name() + " · " + review.Destination, ForeColor = Night.Ink2, AutoSize = true, MaximumSize = new Size(560, 0), Margin = new Padding(0, 0, 0, 6) });
             if (review.Quote.Length > 0)
                 body.Controls.Add(new Label { Text = "« " + review.Quote + " »", ForeColor = Night.Ink2, Font = Night.Sans(9.5f), AutoSize = true, MaximumSize = new Size(560, 0), Margin = new Padding(0, 0, 0, 6) });
             foreach (var turn in review.Turns)
@@ -1749,7 +1749,7 @@ namespace ValsaLin
             var actions = new FlowLayoutPanel { AutoSize = true, WrapContents = true, Margin = new Padding(0, 8, 0, 0) };
             if (proposal?.State == ProposalState.Launched)
             {
-                var open = new LinkLabel { Text = "Suivre dans " + AgentExecutors.Name(review.Executor), AutoSize = true, LinkColor = Night.Accent, ActiveLinkColor = Night.AccentHover };
+                var open = new LinkLabel { Text = "Suivre dans " + review.Executor.Name(), AutoSize = true, LinkColor = Night.Accent, ActiveLinkColor = Night.AccentHover };
                 open.LinkClicked += (_, _) => { if (proposal.SessionUrl != null) Open(proposal.SessionUrl); };
                 actions.Controls.Add(open);
             }
@@ -1821,9 +1821,9 @@ namespace ValsaLin
             try
             {
                 execution = await client.LaunchAsync(review); executionUrl = execution.Url;
-                executionLink.Text = "Suivre dans " + AgentExecutors.Name(execution.Executor);
+                executionLink.Text = "Suivre dans " + execution.Executor.Name();
                 executionLink.Visible = true;
-                preparation = null; SetStatus("Tâche lancée : " + review.Title + " · " + AgentExecutors.Name(execution.Executor));
+                preparation = null; SetStatus("Tâche lancée : " + review.Title + " · " + execution.Executor.Name());
             }
             catch (Exception exc)
             {
@@ -1846,7 +1846,7 @@ namespace ValsaLin
                 var launched = await client.LaunchAsync(proposal.Review);
                 proposal.State = ProposalState.Launched;
                 proposal.SessionUrl = launched.Url;
-                SetStatus("Tâche lancée : " + proposal.Review.Title + " · " + AgentExecutors.Name(launched.Executor));
+                SetStatus("Tâche lancée : " + proposal.Review.Title + " · " + launched.Executor.Name());
             }
             catch (Exception exc)
             {
