@@ -13,7 +13,7 @@ namespace ValsaLin
         const int MenuZone = 40;
 
         public event Action Open;
-        public System.Windows.Forms.ContextMenuStrip Actions { get; set; }
+        public ContextMenuStrip Actions { get; set; }
 
         public MeetingRow(MeetingRecord record, bool divider)
         {
