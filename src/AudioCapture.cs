@@ -130,8 +130,8 @@ namespace ValsaLin {
         try {
           AudioClientStreamFlags flags = AudioClientStreamFlags.AutoConvertPcm | AudioClientStreamFlags.SrcDefaultQuality;
           if (loopback) flags |= AudioClientStreamFlags.Loopback;
-          // Requests a one-second buffer (10,000,000 × 100 ns) and lets the engine convert to 16
-          // kHz 16-bit mono.
+          // Requests a 100 ms buffer (1,000,000 × 100 ns) and lets the engine convert to 16 kHz
+          // 16-bit mono.
           client.Initialize(AudioClientShareMode.Shared, flags, 1000000, 0, Format, Guid.Empty);
           capture = client.AudioCaptureClient; writer = new WaveFileWriter(track.Path, Format);
         } catch { client.Dispose(); throw; }
